@@ -1,0 +1,7 @@
+namespace Tempores
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+        public Resource() : base() { }
+    }
+}
