@@ -34,10 +34,10 @@ public partial class MainPage : ContentPage
     {
          _partnersService = new PartnersService(_prefs);
         InitializeComponent();
-        BindingContext = this;
         SettingsCommand = new Command(btnSettings_Clicked);
         LoginCommand = new Command(btnLogin_Clicked);
         HoursCommand = new Command(btnHours_Clicked);
+        BindingContext = this;
         activityIndicator.IsRunning = false;
         activityIndicator.IsVisible = false;
     }

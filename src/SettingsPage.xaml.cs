@@ -1,11 +1,7 @@
 using Tempores.Localization;
-using Tempores.Model;
 using Tempores.Resources.Strings;
-using Tempores.Resources.ValidationProviders;
 using Tempores.Services;
 
-using Tempores.View;
-using Tempores.ViewModels;
 
 namespace Tempores;
 

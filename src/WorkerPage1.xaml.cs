@@ -150,7 +150,7 @@ public partial class WorkerPage : ContentPage
         // Subtract pause times
         foreach (var pause in _workEntries.Where(x => x.Type == "pause"))
         {
-            if (double.TryParse(pause.TimeText, out double pauseHours))
+            if (double.TryParse(pause.TimeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pauseHours))
             {
                 total -= TimeSpan.FromHours(pauseHours);
             }
@@ -176,7 +176,7 @@ public partial class WorkerPage : ContentPage
             // Calculate total pause time first
             foreach (var pause in _workEntries.Where(x => x.Type == "pause"))
             {
-                if (double.TryParse(pause.TimeText, out double pauseHours))
+                if (double.TryParse(pause.TimeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pauseHours))
                 {
                     totalPauseTime += TimeSpan.FromHours(pauseHours);
                 }

@@ -84,11 +84,29 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Autentifikacija lica.
+        /// </summary>
+        internal static string AutentifikacijaLica {
+            get {
+                return ResourceManager.GetString("AutentifikacijaLica", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Autentifikacija toka.
         /// </summary>
         internal static string Autentifikacijautoku {
             get {
                 return ResourceManager.GetString("Autentifikacijautoku", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to #FFFFFF.
+        /// </summary>
+        internal static string bordacolor {
+            get {
+                return ResourceManager.GetString("bordacolor", resourceCulture);
             }
         }
         
@@ -161,6 +179,15 @@ namespace Tempores.Resources.Strings {
         internal static string EndButton {
             get {
                 return ResourceManager.GetString("EndButton", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Greška pri učitavanju projekata.
+        /// </summary>
+        internal static string ErrorLoadingFacility {
+            get {
+                return ResourceManager.GetString("ErrorLoadingFacility", resourceCulture);
             }
         }
         
@@ -246,6 +273,15 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to #33FFFFFF.
+        /// </summary>
+        internal static string InfoBorder {
+            get {
+                return ResourceManager.GetString("InfoBorder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Odaberite partnera.
         /// </summary>
         internal static string IzaberiPartnera {
@@ -327,6 +363,15 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Početna.
+        /// </summary>
+        internal static string Kucno {
+            get {
+                return ResourceManager.GetString("Kucno", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Provjera vrste odgovora.
         /// </summary>
         internal static string LoginButton {
@@ -404,6 +449,15 @@ namespace Tempores.Resources.Strings {
         internal static string NepjesnaPrijavaKraja {
             get {
                 return ResourceManager.GetString("NepjesnaPrijavaKraja", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Neplaćeno.
+        /// </summary>
+        internal static string Neplaceno {
+            get {
+                return ResourceManager.GetString("Neplaceno", resourceCulture);
             }
         }
         
@@ -552,6 +606,15 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Plaćeno.
+        /// </summary>
+        internal static string Placeno {
+            get {
+                return ResourceManager.GetString("Placeno", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Početak rada.
         /// </summary>
         internal static string Pocetak {
@@ -624,6 +687,15 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Postavke OIB.
+        /// </summary>
+        internal static string PostavkeOIB {
+            get {
+                return ResourceManager.GetString("PostavkeOIB", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Postavke su uspješno spremljene.
         /// </summary>
         internal static string PostavkeSpremljene {
@@ -647,6 +719,15 @@ namespace Tempores.Resources.Strings {
         internal static string ProblemSInternetom {
             get {
                 return ResourceManager.GetString("ProblemSInternetom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Projekt.
+        /// </summary>
+        internal static string Project {
+            get {
+                return ResourceManager.GetString("Project", resourceCulture);
             }
         }
         
@@ -732,6 +813,15 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Sve.
+        /// </summary>
+        internal static string Sve {
+            get {
+                return ResourceManager.GetString("Sve", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Tema.
         /// </summary>
         internal static string Tema {
@@ -773,6 +863,15 @@ namespace Tempores.Resources.Strings {
         internal static string UkupnoSati {
             get {
                 return ResourceManager.GetString("UkupnoSati", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unos podataka.
+        /// </summary>
+        internal static string UnosPodataka {
+            get {
+                return ResourceManager.GetString("UnosPodataka", resourceCulture);
             }
         }
         

@@ -1,0 +1,9 @@
+namespace Tempores;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}
