@@ -7,7 +7,7 @@ namespace Tempores
     /// </summary>
     public static class SessionManager
     {
-        public static readonly TimeSpan SessionLength = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan SessionLength = TimeSpan.FromMinutes(5);
 
         private static IDispatcherTimer _timer;
 

@@ -451,6 +451,7 @@ public partial class WorkerPage : ContentPage
             {
 
                 _partners = await _partnersService.GetPartnersAsync(_preferencesService.Company_Id);
+                partnerPicker.ItemsSource = _partners;
             }
         }
         catch (Exception ex)

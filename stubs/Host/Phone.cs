@@ -118,6 +118,11 @@ public sealed class Phone : IDisposable
         {
             message = "not understood: " + command;
         }
+        catch (Exception e)
+        {
+            Main.Crashed(e);
+            message = "the app crashed: " + e.Message;
+        }
         if (words[0] is not ("widget" or "wait" or "quit"))
             WaitUntilIdle();
         return (message == null ? "" : message + "\n") + (HasQuit ? "(the app has quit)\n" : Screen());
@@ -126,7 +131,7 @@ public sealed class Phone : IDisposable
     /// <summary>Waits, at most a few seconds, until nothing is dispatched or due and no request is in flight.</summary>
     public void WaitUntilIdle()
     {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
+        var deadline = DateTime.UtcNow.AddSeconds(10);
         var quietSince = DateTime.UtcNow;
         while (DateTime.UtcNow < deadline)
         {
