@@ -5,7 +5,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 bash "$here/setup.sh"
-dotnet build "$here/.." -nologo -v q -clp:ErrorsOnly >&2
+dotnet build "$here/.." -nologo -v q -clp:"ErrorsOnly;NoSummary" >&2
 dotnet "$here/Server/bin/Debug/net10.0/Tempores.Server.dll" --certs "$here/.certs" >&2 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT

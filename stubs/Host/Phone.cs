@@ -368,12 +368,12 @@ public sealed class Phone : IDisposable
             Render(popup, screen, 1);
         }
         foreach (var prompt in _prompts)
-            screen.AppendLine(prompt switch
+            screen.AppendLine((prompt switch
             {
                 AlertArguments a => $"[alert] {a.Title}: {a.Message} " + Buttons(a.Accept, a.Cancel),
                 ActionSheetArguments s => $"[action sheet] {s.Title}: " + Buttons([.. s.Buttons, s.Destruction, s.Cancel]),
                 _ => "",
-            }).Replace("\n", " / ");
+            }).Replace("\n", " / "));
         if (Onscreen.Snackbar is { } snackbar)
             screen.AppendLine($"[snackbar] {snackbar.Text} [{snackbar.ActionButtonText}]");
         if (Onscreen.Toast is { } toast)
