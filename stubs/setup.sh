@@ -16,5 +16,5 @@ if [ ! -f "$certs/server.crt" ]; then
 fi
 if ! cmp -s "$certs/server.crt" /usr/local/share/ca-certificates/tempores-stub.crt; then
   cp "$certs/server.crt" /usr/local/share/ca-certificates/tempores-stub.crt
-  update-ca-certificates >/dev/null
+  update-ca-certificates --fresh >/dev/null 2>&1
 fi

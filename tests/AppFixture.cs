@@ -20,12 +20,9 @@ public sealed class ServerFixture : IDisposable
     public ServerFixture()
     {
         string configuration = typeof(ServerFixture).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
-        _server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(Root, "stubs/Server/bin", configuration, "net10.0/Tempores.Server.dll"), "--certs", Path.Combine(Root, "stubs/.certs")])
-        {
-            RedirectStandardOutput = true,
-        })!;
+        _server = Process.Start("dotnet", [Path.Combine(Root, "stubs/Server/bin", configuration, "net10.0/Tempores.Server.dll"), "--certs", Path.Combine(Root, "stubs/.certs")]);
         using var http = new HttpClient();
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < 100 && !_server.HasExited; i++)
         {
             try
             {
@@ -37,12 +34,14 @@ public sealed class ServerFixture : IDisposable
                 Thread.Sleep(200);
             }
         }
-        throw new InvalidOperationException("the server stand-in did not start");
+        Dispose();
+        throw new InvalidOperationException("the server stand-in did not answer (run stubs/setup.sh; is port 443 free?)");
     }
 
     public void Dispose()
     {
-        _server.Kill();
+        if (!_server.HasExited)
+            _server.Kill();
         _server.WaitForExit();
     }
 
