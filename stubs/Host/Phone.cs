@@ -68,7 +68,8 @@ public sealed class Phone : IDisposable
     /// <summary>The app quit (Application.Quit), or the user ended the host.</summary>
     public bool HasQuit { get; private set; }
 
-    public Page CurrentPage => Main.Invoke(() => _window.Page is Shell shell ? shell.CurrentPage : _window.Page!);
+    /// <summary>The page on the screen: the shell's current page, or the window's page.</summary>
+    Page CurrentPage => _window.Page is Shell shell ? shell.CurrentPage : _window.Page!;
 
     void ShowPage()
     {
@@ -280,7 +281,7 @@ public sealed class Phone : IDisposable
         return shown.Append("widget: " + WidgetText()).ToString();
     }
 
-    public string? WidgetText() => AppWidgetManager.GetInstance(global::Android.App.Application.Context).GetAppWidgetViews(_widgetId)?.Texts[ResourceId.widgetText];
+    static string? WidgetText() => AppWidgetManager.GetInstance(global::Android.App.Application.Context).GetAppWidgetViews(_widgetId)?.Texts[ResourceId.widgetText];
 
     static (string Target, string Value) Split(string rest)
     {
@@ -291,7 +292,7 @@ public sealed class Phone : IDisposable
     static string NotOnScreen(string target) => "not on the screen: " + target;
 
     /// <summary>What the user sees: the open popup over the page.</summary>
-    Element Shown() => Onscreen.Popup ?? (Element)(_window.Page is Shell shell ? shell.CurrentPage : _window.Page!);
+    Element Shown() => Onscreen.Popup ?? (Element)CurrentPage;
 
     /// <summary>The visible element with that x:Name, else the first one showing that text.</summary>
     Element? Find(string target)
@@ -359,7 +360,7 @@ public sealed class Phone : IDisposable
     public string Screen() => Main.Invoke(() =>
     {
         var screen = new StringBuilder();
-        var page = _window.Page is Shell shell ? shell.CurrentPage : _window.Page!;
+        var page = CurrentPage;
         screen.AppendLine($"== {page.GetType().Name} ==");
         Render(page, screen, 0);
         if (Onscreen.Popup is { } popup)
