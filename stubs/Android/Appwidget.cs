@@ -64,14 +64,8 @@ namespace Android.Widget
 {
     public class RemoteViews
     {
-        public RemoteViews(string packageName, int layoutId)
-        {
-            Package = packageName;
-            LayoutId = layoutId;
-        }
+        public RemoteViews(string packageName, int layoutId) { }
 
-        public string Package { get; }
-        public int LayoutId { get; }
         public Dictionary<int, string> Texts { get; } = new();
         public Dictionary<int, PendingIntent> ClickIntents { get; } = new();
 

@@ -48,7 +48,6 @@ namespace Android.Graphics
 
             internal SKColorType ColorType { get; }
 
-            public static readonly Config Argb8888 = new(SKColorType.Rgba8888);
             public static readonly Config Rgb565 = new(SKColorType.Rgb565);
         }
 
@@ -59,7 +58,6 @@ namespace Android.Graphics
             internal SKEncodedImageFormat Format { get; }
 
             public static readonly CompressFormat Jpeg = new(SKEncodedImageFormat.Jpeg);
-            public static readonly CompressFormat Png = new(SKEncodedImageFormat.Png);
         }
     }
 

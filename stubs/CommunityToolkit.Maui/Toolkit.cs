@@ -28,12 +28,6 @@ namespace CommunityToolkit.Maui.Core
         public Color TextColor { get; set; } = Colors.Black;
         public Color ActionButtonTextColor { get; set; } = Colors.Black;
     }
-
-    public enum ToastDuration
-    {
-        Short,
-        Long,
-    }
 }
 
 namespace CommunityToolkit.Maui.Alerts
@@ -44,10 +38,9 @@ namespace CommunityToolkit.Maui.Alerts
         public Action? Action { get; init; }
         public string ActionButtonText { get; init; } = "";
         public TimeSpan Duration { get; init; }
-        public SnackbarOptions VisualOptions { get; init; } = new();
 
         public static Snackbar Make(string message, Action? action = null, string actionButtonText = "OK", TimeSpan? duration = null, SnackbarOptions? visualOptions = null) =>
-            new() { Text = message, Action = action, ActionButtonText = actionButtonText, Duration = duration ?? TimeSpan.FromSeconds(3), VisualOptions = visualOptions ?? new() };
+            new() { Text = message, Action = action, ActionButtonText = actionButtonText, Duration = duration ?? TimeSpan.FromSeconds(3) };
 
         /// <summary>Shows the snackbar until its duration ends or it is dismissed.</summary>
         public Task Show(CancellationToken token = default)
@@ -75,10 +68,8 @@ namespace CommunityToolkit.Maui.Alerts
     public class Toast
     {
         public string Text { get; init; } = "";
-        public ToastDuration Duration { get; init; }
 
-        public static Toast Make(string message, ToastDuration duration = ToastDuration.Short, double textSize = 14) =>
-            new() { Text = message, Duration = duration };
+        public static Toast Make(string message) => new() { Text = message };
 
         /// <summary>Shows the toast for its duration, or until the token cancels it.</summary>
         public async Task Show(CancellationToken token = default)
@@ -86,7 +77,7 @@ namespace CommunityToolkit.Maui.Alerts
             Onscreen.Toast = this;
             try
             {
-                await Task.Delay(Duration == ToastDuration.Long ? 3500 : 2000, token);
+                await Task.Delay(2000, token);
             }
             catch (OperationCanceledException)
             {
