@@ -111,9 +111,9 @@ public partial class WorkerPage : ContentPage
 
     /// <summary>
     /// Totals are computed from the "HH:mm"-style TimeText of start and end entries, paired in time
-    /// order; each start opens a span that the next end closes. A second start before an end
-    /// replaces the first one, so the earlier open span is dropped. An end without a preceding
-    /// start adds nothing.
+    /// order, an end before a start at the same minute; each start opens a span that the next end
+    /// closes. A second start before an end replaces the first one, so the earlier open span is
+    /// dropped. An end without a preceding start adds nothing.
     /// </summary>
     private TimeSpan CalculateTotalTime()
     {
@@ -124,6 +124,7 @@ public partial class WorkerPage : ContentPage
         var sortedEntries = _workEntries
             .Where(e => e.Type != "pause") // Exclude pauses from initial calculation
             .OrderBy(e => TimeSpan.Parse(e.TimeText))
+            .ThenBy(e => e.Type == "start")
             .ToList();
 
         // Calculate total time from start to end
@@ -187,6 +188,7 @@ public partial class WorkerPage : ContentPage
             var sortedEntries = _workEntries
                 .Where(e => e.Type != "pause")
                 .OrderBy(e => TimeSpan.Parse(e.TimeText))
+                .ThenBy(e => e.Type == "start")
                 .ToList();
 
             TimeSpan? startTime = null;
@@ -309,8 +311,8 @@ public partial class WorkerPage : ContentPage
 
     /// <summary>
     /// This is not awaited by OnAppearing, so the list can still be filling when the page first
-    /// shows. Saved entries are kept only when their Time compares at or after WorkDayStart as a
-    /// plain ordinal string, which is only correct while both use the same sortable text format. If
+    /// shows. Saved pauses, whose Time is their hours, are all kept; other saved entries are kept
+    /// only when their Time compares at or after WorkDayStart as a plain ordinal string. If
     /// there is no saved JSON or no WorkDayStart, the current list is left unchanged rather than
     /// cleared.
     /// </summary>
@@ -330,7 +332,7 @@ public partial class WorkerPage : ContentPage
                 {
                     // Keep only entries from the current work day
                     var currentWorkDayEntries = savedEntries
-                        .Where(e => string.Compare(e.Time, workDayStart) >= 0)
+                        .Where(e => e.Type == "pause" || string.Compare(e.Time, workDayStart) >= 0)
                         .OrderByDescending(e => e.Time)
                         .ToList();
 

@@ -168,9 +168,10 @@ public class JobTests : AppTest
     [Fact]
     public void TappingTheTotalShowsTheTimePerProjectWithThePauseSplit()
     {
-        var phone = LoggedIn(Ivan, Today(("start", "07:00", "101"), ("end", "11:00", "101"), ("start", "12:00", "102"), ("end", "14:00", "102"), ("pause", "1", "101")));
+        // Saved newest first, as the page saves them: the next project starts in the minute the first one ends.
+        var phone = LoggedIn(Ivan, Today(("pause", "0.75", "101"), ("end", "13:00", "102"), ("start", "11:00", "102"), ("end", "11:00", "101"), ("start", "07:00", "101")));
         var screen = phone.Run("tap lblTotalHours");
-        Assert.Contains("[alert] Radnih Sati: Total: 05:00 /  / Obnova škole Trnje: 03:20 / Cesta Sesvete: 01:40 /  [U redu]", screen);
+        Assert.Contains("[alert] Radnih Sati: Total: 05:15 /  / Obnova škole Trnje: 03:30 / Cesta Sesvete: 01:45 /  [U redu]", screen);
     }
 
     [Fact]

@@ -32,6 +32,14 @@ public class RuleTests : AppTest
         phone.Dispose();
         phone = LoggedIn(Ivan, JobTests.Today(("start", "07:00", "101"), ("end", "08:00", "101"), ("pause", "2", "101")));
         Assert.Contains("Label #lblTotalHours: 00:00", phone.Screen());
+        phone.Dispose();
+        // A saved pause whose hours sort before the day's start is still taken off when the page is shown again.
+        phone = LoggedIn(Ivan, JobTests.Today(("pause", "0.25", "101"), ("end", "12:00", "101"), ("start", "06:00", "101")));
+        Assert.Contains("Label #lblTotalHours: 05:45", phone.Screen());
+        phone.Dispose();
+        // Saved newest first: at the same minute the end of one span comes before the next start.
+        phone = LoggedIn(Ivan, JobTests.Today(("end", "14:00", "102"), ("start", "12:00", "102"), ("end", "12:00", "101"), ("start", "06:00", "101")));
+        Assert.Contains("Label #lblTotalHours: 08:00", phone.Screen());
     }
 
     [Fact]
