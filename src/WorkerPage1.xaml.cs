@@ -111,7 +111,7 @@ public partial class WorkerPage : ContentPage
 
     /// <summary>
     /// Totals are computed from the "HH:mm"-style TimeText of start and end entries, paired in time
-    /// order, an end before a start at the same minute; each start opens a span that the next end
+    /// order, entries of the same minute in the order they were made; each start opens a span that the next end
     /// closes. A second start before an end replaces the first one, so the earlier open span is
     /// dropped. An end without a preceding start adds nothing.
     /// </summary>
@@ -123,8 +123,8 @@ public partial class WorkerPage : ContentPage
         // Order entries by time
         var sortedEntries = _workEntries
             .Where(e => e.Type != "pause") // Exclude pauses from initial calculation
+            .Reverse() // The list is newest first; the stable sort keeps this order within a minute
             .OrderBy(e => TimeSpan.Parse(e.TimeText))
-            .ThenBy(e => e.Type == "start")
             .ToList();
 
         // Calculate total time from start to end
@@ -187,8 +187,8 @@ public partial class WorkerPage : ContentPage
             // Sort entries by time
             var sortedEntries = _workEntries
                 .Where(e => e.Type != "pause")
+                .Reverse()
                 .OrderBy(e => TimeSpan.Parse(e.TimeText))
-                .ThenBy(e => e.Type == "start")
                 .ToList();
 
             TimeSpan? startTime = null;

@@ -172,6 +172,10 @@ public class JobTests : AppTest
         var phone = LoggedIn(Ivan, Today(("pause", "0.75", "101"), ("end", "13:00", "102"), ("start", "11:00", "102"), ("end", "11:00", "101"), ("start", "07:00", "101")));
         var screen = phone.Run("tap lblTotalHours");
         Assert.Contains("[alert] Radnih Sati: Total: 05:15 /  / Obnova škole Trnje: 03:30 / Cesta Sesvete: 01:45 /  [U redu]", screen);
+        phone.Dispose();
+        // A project started and ended at once, and the next one started in the same minute, gets none of the hours.
+        phone = LoggedIn(Ivan, Today(("end", "14:00", "102"), ("start", "10:00", "102"), ("end", "10:00", "101"), ("start", "10:00", "101")));
+        Assert.Contains("[alert] Radnih Sati: Total: 04:00 /  / Obnova škole Trnje: 00:00 / Cesta Sesvete: 04:00 /  [U redu]", phone.Run("tap lblTotalHours"));
     }
 
     [Fact]
