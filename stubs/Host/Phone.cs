@@ -263,7 +263,7 @@ public sealed class Phone : IDisposable
 
     /// <summary>
     /// The launcher: places the home-screen widget once, sends it the system's update, then taps
-    /// it (its click intent) and shows its text at each step.
+    /// it (its click intent) and shows its text at each step, the last once the tap's answer is shown.
     /// </summary>
     string Widget()
     {
@@ -275,8 +275,15 @@ public sealed class Phone : IDisposable
         var update = new Intent(AppWidgetManager.ActionAppwidgetUpdate) { Component = provider }.PutExtra(AppWidgetManager.ExtraAppwidgetIds, [_widgetId]);
         Main.Invoke(() => context.SendBroadcast(update));
         var shown = new StringBuilder("widget: " + WidgetText() + "\n");
-        Main.Invoke(() => manager.GetAppWidgetViews(_widgetId)!.ClickIntents[ResourceId.widgetContainer].Send());
+        var tapped = Main.Invoke(() =>
+        {
+            manager.GetAppWidgetViews(_widgetId)!.ClickIntents[ResourceId.widgetContainer].Send();
+            return manager.GetAppWidgetViews(_widgetId);
+        });
         shown.Append("widget tapped: " + WidgetText() + "\n");
+        // The provider fetches off the main thread: wait, at most 10 s, until it shows its answer.
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); manager.GetAppWidgetViews(_widgetId) == tapped && DateTime.UtcNow < deadline;)
+            Thread.Sleep(10);
         WaitUntilIdle();
         return shown.Append("widget: " + WidgetText()).ToString();
     }
