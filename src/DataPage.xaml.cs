@@ -25,7 +25,14 @@ public partial class DataPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await _viewModel.LoadWorkerHours(_oib);
+        try
+        {
+            await _viewModel.LoadWorkerHours(_oib);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert(Lang.Greska, ex.Message, Lang.Uredu);
+        }
     }
 
     private void btnPeriod_Clicked(object sender, EventArgs e)

@@ -146,7 +146,10 @@ public partial class MainPage : ContentPage
     {
             try
             {
-                
+                // The buttons are disabled before the checks and the capture, so a second tap
+                // can't start another login while this one runs.
+                btnLogin.IsEnabled = false;
+                btnHours.IsEnabled = false;
 
                 if (!await Utilities.IsInternetAsync())
                 {
@@ -177,11 +180,6 @@ public partial class MainPage : ContentPage
                 ms.Seek(0, SeekOrigin.Begin);
 
                 byte[] processedBytes = _imageService.ProcessImage(ms.ToArray());
-
-                // The buttons are disabled only after capture and processing. A second tap before
-                // this point can start another capture.
-                btnLogin.IsEnabled = false;
-                btnHours.IsEnabled = false;
 
                 // Show UI elements
                 activityIndicator.IsRunning = true;
@@ -337,9 +335,11 @@ public partial class MainPage : ContentPage
             finally
             {
                 // The token source lives only for one login attempt and is cleared whether the
-                // attempt succeeded, failed or threw.
+                // attempt succeeded, failed, threw or stopped early; the buttons work again.
                 _cts?.Dispose();
                 _cts = null;
+                btnLogin.IsEnabled = true;
+                btnHours.IsEnabled = true;
             }
     }
 

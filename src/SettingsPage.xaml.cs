@@ -84,8 +84,8 @@ public partial class SettingsPage : ContentPage
 
     private async Task GetTokenAsync()
     {
-        // Token retrieval waits on this validity check; any exception reaches the save handler
-        // before the surrounding try.
+        // Token retrieval waits on this validity check; any exception reaches the save handler,
+        // which reports it as a failed save.
         await Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Current.CheckIfValidAsync();
         token = await Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Current.GetTokenAsync();
         _prefs.SetString("token", token);
@@ -104,7 +104,15 @@ public partial class SettingsPage : ContentPage
         // save.
         if (string.IsNullOrEmpty(_prefs.Token))
         {
-            await GetTokenAsync();
+            try
+            {
+                await GetTokenAsync();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(Lang.Podesavanje, Lang.PostavkeNisuSpremljene+Environment.NewLine+ex.Message, Lang.Uredu);
+                return;
+            }
         }
 
         // Typed values are stored before the server call, so they stay saved even when the lookup

@@ -154,8 +154,8 @@ namespace Tempores
             {
                 string url = "https://worktime.example/registration/worktime/php/pause_get.php";
 
-                HttpClient httpClient = new HttpClient();
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
+                using HttpClient httpClient = new HttpClient();
+                using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
 
                 request.Headers.Add("Accept", "application/json");
                 request.Headers.Add("Cache-Control", "no-cache");
@@ -172,7 +172,7 @@ namespace Tempores
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await httpClient.SendAsync(request);
+                using var response = await httpClient.SendAsync(request);
                 string strResponseContent = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)

@@ -31,7 +31,7 @@ namespace Tempores
                 }
                 else
                 {
-                    // LoadWorkerHours swallows this, leaving Hours and TotalHours unchanged.
+                    // LoadWorkerHours passes this on to the page, leaving Hours and TotalHours unchanged.
                     throw new HttpRequestException($"Error: {response.StatusCode}, {response.ReasonPhrase}");
                 }
             }
@@ -79,7 +79,8 @@ namespace Tempores
         public async Task LoadWorkerHours(string oib)
         {
             // Loads once per instance. While _allHours has items, later calls return at once, but
-            // an empty or failed load lets the next call retry.
+            // an empty or failed load lets the next call retry. A failed load leaves an empty list
+            // for the filters and passes the error on.
             if (_allHours != null && _allHours.Any()) return;
 
             IsLoading = true;
@@ -101,6 +102,8 @@ namespace Tempores
             }
             catch (Exception)
             {
+                _allHours ??= new List<Hours>();
+                throw;
             }
             finally
             {

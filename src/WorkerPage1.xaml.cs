@@ -311,8 +311,9 @@ public partial class WorkerPage : ContentPage
 
     /// <summary>
     /// This is not awaited by OnAppearing, so the list can still be filling when the page first
-    /// shows. Saved pauses, whose Time is their hours, are all kept; other saved entries are kept
-    /// only when their Time compares at or after WorkDayStart as a plain ordinal string. If
+    /// shows. Saved pauses, whose Time is their hours, are all kept and sorted by the Time of the
+    /// entry saved before them; other saved entries are kept only when their Time compares at or
+    /// after WorkDayStart as a plain ordinal string. If
     /// there is no saved JSON or no WorkDayStart, the current list is left unchanged rather than
     /// cleared.
     /// </summary>
@@ -333,7 +334,7 @@ public partial class WorkerPage : ContentPage
                     // Keep only entries from the current work day
                     var currentWorkDayEntries = savedEntries
                         .Where(e => e.Type == "pause" || string.Compare(e.Time, workDayStart) >= 0)
-                        .OrderByDescending(e => e.Time)
+                        .OrderByDescending(e => e.Type != "pause" ? e.Time : savedEntries.SkipWhile(s => s != e).FirstOrDefault(s => s.Type != "pause")?.Time)
                         .ToList();
 
                     _workEntries.Clear();

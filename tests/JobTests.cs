@@ -60,6 +60,12 @@ public class JobTests : AppTest
         phone.Run("tap Postavke OIB");
         Assert.Contains("[alert] Settings: Postavke nisu u potpunosti spremljene / Radnik nije pronađen.", phone.Run("tap Spremi"));
         Assert.Equal("t", Pref("token"));
+        phone.Dispose();
+        // With no token saved and no network, the token can't be had: the save fails with its message.
+        phone = Start(new { token = "" });
+        phone.Run("tap Postavke OIB");
+        phone.Run("network off");
+        Assert.Contains("[alert] Settings: Postavke nisu u potpunosti spremljene / No network connection", phone.Run("tap Spremi"));
     }
 
     [Fact]
@@ -109,6 +115,21 @@ public class JobTests : AppTest
         Assert.Contains("Picker #projectPicker: [Cesta Sesvete | Obnova škole Trnje | Dvorana Dubrava] selected: Obnova škole Trnje", screen);
         Assert.Contains("- end | 11:30", screen);
         Assert.Contains("Label #lblTotalHours: 04:30", screen);
+        phone.Dispose();
+        // A new worker saves the settings; the main screen, shown without the network, caches no partners.
+        phone = Start(new { ime = "", prezime = "", oib = "", company_id = "", partners = "" });
+        phone.Run("tap U redu");
+        phone.Run("type txtIme Ivan");
+        phone.Run("type txtPrezime Horvat");
+        phone.Run("type txtOIB " + Ivan);
+        phone.Run("tap Spremi");
+        phone.Run("answer U redu");
+        phone.Run("network off");
+        phone.Run("back");
+        phone.Run("answer Ne");
+        phone.Run("network on");
+        phone.Run("camera " + Photo("ivan"));
+        Assert.Contains("Picker #partnerPicker: [Grad Zagreb | Hrvatske ceste d.o.o.]", phone.Run("tap btnLogin"));
     }
 
     [Fact]
@@ -163,6 +184,11 @@ public class JobTests : AppTest
         screen = phone.Run("tap U redu");
         Assert.Equal(1, Count(screen, "- Pauza | Cesta Sesvete | 1.5"));
         Assert.Contains("Label #lblTotalHours: 02:30", screen);
+        phone.Dispose();
+        // Shown again, the pause keeps its place as the newest entry.
+        screen = LoggedIn(Ivan).Screen();
+        Assert.Matches(@"- Pauza \| Cesta Sesvete \| 1\.5\n *- end \| 12:00\n *- start \| 08:00", screen);
+        Assert.Contains("Label #lblTotalHours: 02:30", screen);
     }
 
     [Fact]
@@ -194,6 +220,13 @@ public class JobTests : AppTest
         Assert.Contains("Label #lblTotalHours: 13:30", phone.Run("tap btnPlaceno"));
         Assert.Contains("Label #lblTotalHours: 07:30", phone.Run("tap btnNeplaceno"));
         Assert.Equal(3, Count(phone.Run("tap btnSve"), "- "));
+        // Without the network the days can't be had: the error is shown and the filters show none.
+        phone.Run("network off");
+        phone.Run("back");
+        phone.Run("answer Ne");
+        Assert.Contains("[alert] Greška: No network connection [U redu]", phone.Run("tap btnHours"));
+        phone.Run("answer U redu");
+        Assert.Contains("Label #lblTotalHours: 00:00", phone.Run("tap btnPlaceno"));
     }
 
     [Fact]

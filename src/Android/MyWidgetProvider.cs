@@ -125,7 +125,9 @@ public class MyWidgetProvider : AppWidgetProvider
                 UpdateAppWidget(context, appWidgetManager, widgetId, "⏳ ...");
             }
 
-            // 2️⃣ Fetch data asynchronously in background
+            // 2️⃣ Fetch data asynchronously in background; GoAsync keeps the broadcast, and so
+            // the process, alive until Finish.
+            var pendingResult = GoAsync();
             System.Threading.Tasks.Task.Run(async () =>
             {
                 // OnReceive has already returned. The result replaces the placeholder on the
@@ -136,6 +138,7 @@ public class MyWidgetProvider : AppWidgetProvider
                 {
                     UpdateAppWidget(context, appWidgetManager, widgetId, newText);
                 }
+                pendingResult.Finish();
             });
         }
     }

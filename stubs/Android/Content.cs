@@ -53,6 +53,18 @@ namespace Android.Content
     public abstract class BroadcastReceiver
     {
         public abstract void OnReceive(Context context, Intent intent);
+
+        /// <summary>Keeps the broadcast going after OnReceive returns, until the result is finished.</summary>
+        public PendingResult GoAsync() => new();
+
+        /// <summary>
+        /// A broadcast still going. On a phone the system may end an app in the background once its
+        /// broadcasts are over; this stand-in's system never ends the app, so Finish has nothing to tell it.
+        /// </summary>
+        public sealed class PendingResult
+        {
+            public void Finish() { }
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

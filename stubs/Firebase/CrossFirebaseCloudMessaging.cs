@@ -1,6 +1,7 @@
 // Stand-in for Plugin.Firebase's cloud messaging, which can't be had here: the device's push
-// token, a random one made when it is first asked for.
+// token, a random one made when it is first asked for; asking for it needs the network.
 using System.Security.Cryptography;
+using Microsoft.Maui.Networking;
 
 namespace Plugin.Firebase.CloudMessaging
 {
@@ -20,7 +21,9 @@ namespace Plugin.Firebase.CloudMessaging
 
             public Task CheckIfValidAsync() => Task.CompletedTask;
 
-            public Task<string> GetTokenAsync() => Task.FromResult(_token.Value);
+            public Task<string> GetTokenAsync() => Connectivity.Current.NetworkAccess == NetworkAccess.Internet
+                ? Task.FromResult(_token.Value)
+                : Task.FromException<string>(new IOException("No network connection: the push token can't be fetched."));
         }
     }
 }

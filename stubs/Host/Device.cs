@@ -1,6 +1,7 @@
 // Stand-in for the phone's device services that MAUI's net10.0 assemblies leave unimplemented:
 // preferences kept in a file of the device folder, network state, camera, GPS with reverse
-// geocoding, the app's folders, named font sizes, and reading a picked file.
+// geocoding, the app's folders, named font sizes, and reading a picked file; with the network off,
+// the app's HTTP requests fail as on a phone without a connection.
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Maui.Controls.Internals;
@@ -44,6 +45,7 @@ public sealed class Device : IPreferences, IConnectivity, IMediaPicker, IGeoloca
         Set(typeof(Geocoding), "SetCurrent");
         Set(typeof(FileSystem), "SetCurrent");
         DependencyService.RegisterSingleton<IFontNamedSizeService>(this);
+        _current = this;
         PatchFileReading();
     }
 
@@ -51,16 +53,29 @@ public sealed class Device : IPreferences, IConnectivity, IMediaPicker, IGeoloca
         essential.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [this]);
 
     static bool _patched;
+    static Device? _current;
 
-    /// <summary>Files that the camera gives are read from the device's storage.</summary>
+    /// <summary>Files that the camera gives are read from the device's storage; requests go out only with the network on.</summary>
     static void PatchFileReading()
     {
         if (_patched)
             return;
         _patched = true;
-        new Harmony("tempores.host").Patch(
+        var harmony = new Harmony("tempores.host");
+        harmony.Patch(
             typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic),
             prefix: new HarmonyMethod(typeof(Device).GetMethod(nameof(OpenRead), BindingFlags.Static | BindingFlags.NonPublic)));
+        harmony.Patch(
+            typeof(HttpClientHandler).GetMethod("SendAsync", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(HttpRequestMessage), typeof(CancellationToken)]),
+            prefix: new HarmonyMethod(typeof(Device).GetMethod(nameof(Send), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    static bool Send(ref Task<HttpResponseMessage> __result)
+    {
+        if (_current?.NetworkAccess != NetworkAccess.None)
+            return true;
+        __result = Task.FromException<HttpResponseMessage>(new HttpRequestException("No network connection"));
+        return false;
     }
 
     static bool OpenRead(FileBase __instance, ref Task<Stream> __result)
