@@ -84,8 +84,8 @@ public partial class SettingsPage : ContentPage
 
     private async Task GetTokenAsync()
     {
-        // Token retrieval waits on this validity check; any exception reaches the save handler,
-        // which reports it as a failed save.
+        // Token retrieval waits on this validity check; any exception reaches the save handler's
+        // try, which reports it as a failed save.
         await Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Current.CheckIfValidAsync();
         token = await Plugin.Firebase.CloudMessaging.CrossFirebaseCloudMessaging.Current.GetTokenAsync();
         _prefs.SetString("token", token);
@@ -99,31 +99,23 @@ public partial class SettingsPage : ContentPage
             return;
         }
 
-        // This checks the Token property while the rest of the page reads "token" through
-        // GetString, so both must map to the same stored key or a token is fetched again on every
-        // save.
-        if (string.IsNullOrEmpty(_prefs.Token))
+        try
         {
-            try
+            // This checks the Token property while the rest of the page reads "token" through
+            // GetString, so both must map to the same stored key or a token is fetched again on
+            // every save.
+            if (string.IsNullOrEmpty(_prefs.Token))
             {
                 await GetTokenAsync();
             }
-            catch (Exception ex)
-            {
-                await DisplayAlert(Lang.Podesavanje, Lang.PostavkeNisuSpremljene+Environment.NewLine+ex.Message, Lang.Uredu);
-                return;
-            }
-        }
 
-        // Typed values are stored before the server call, so they stay saved even when the lookup
-        // below fails.
-        _prefs.Ime = txtIme.Text;
-        _prefs.Prezime = txtPrezime.Text;
-        _prefs.Oib = txtOIB.Text;
+            // Typed values are stored before the server call, so they stay saved even when the
+            // lookup below fails.
+            _prefs.Ime = txtIme.Text;
+            _prefs.Prezime = txtPrezime.Text;
+            _prefs.Oib = txtOIB.Text;
 
-        //GetWorker
-        try
-        {
+            //GetWorker
             // Server values overwrite the "ime" and "prezime" keys that LoadInitialData fills the
             // fields from, so the next load shows the server's spelling rather than what was
             // typed.

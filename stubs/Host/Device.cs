@@ -46,7 +46,7 @@ public sealed class Device : IPreferences, IConnectivity, IMediaPicker, IGeoloca
         Set(typeof(FileSystem), "SetCurrent");
         DependencyService.RegisterSingleton<IFontNamedSizeService>(this);
         _current = this;
-        PatchFileReading();
+        PatchFileReadingAndRequests();
     }
 
     void Set(Type essential, string setter) =>
@@ -56,7 +56,7 @@ public sealed class Device : IPreferences, IConnectivity, IMediaPicker, IGeoloca
     static Device? _current;
 
     /// <summary>Files that the camera gives are read from the device's storage; requests go out only with the network on.</summary>
-    static void PatchFileReading()
+    static void PatchFileReadingAndRequests()
     {
         if (_patched)
             return;
