@@ -24,7 +24,7 @@ public partial class WorkerPage : ContentPage
     private ObservableCollection<WorkEntry> _workEntries = new ObservableCollection<WorkEntry>();
     private List<Project> _projects = new List<Project>();
     private bool isTimer = false;
-    IDispatcherTimer registerentemporesr;
+    IDispatcherTimer registerendtimer;
     IDispatcherTimer registerstarttimer;
     private List<Partner> _partners = new List<Partner>();
     private string _selectedPartnerName = string.Empty;
@@ -491,7 +491,7 @@ public partial class WorkerPage : ContentPage
         public int status { get; set; }
         public string msg { get; set; }
         public string starttime { get; set; }
-        public string entempores { get; set; }
+        public string endtime { get; set; }
         public string pause { get; set; }
         public string address { get; set; }
     }

@@ -7,7 +7,7 @@ namespace Tempores.Services
 {
     /// <summary>
     /// Maps the employee lookup reply from get_employee.php; JSON names such as "surename" and
-    /// "entempores" must match the server exactly or the fields stay null.
+    /// "endtime" must match the server exactly or the fields stay null.
     /// </summary>
     public class WorkerApiResponse
     {
@@ -41,8 +41,8 @@ namespace Tempores.Services
         [JsonProperty("starttime")]
         public string StartTime { get; set; }
 
-        [JsonProperty("entempores")]
-        public string Entempores { get; set; }
+        [JsonProperty("endtime")]
+        public string EndTime { get; set; }
 
         [JsonProperty("pause")]
         public string Pause { get; set; }
@@ -75,8 +75,8 @@ namespace Tempores.Services
         [JsonProperty("starttime")]
         public string StartTime { get; set; }
 
-        [JsonProperty("entempores")]
-        public string Entempores { get; set; }
+        [JsonProperty("endtime")]
+        public string EndTime { get; set; }
 
         [JsonProperty("pause")]
         public string Pause { get; set; }
@@ -284,9 +284,9 @@ namespace Tempores.Services
         }
 
         /// <summary>
-        /// This nested WorkResponse is distinct from the namespace-level one that
-        /// SendWorkRequestAsync uses, because inside ApiService the name resolves to this nested
-        /// type.
+        /// This nested WorkResponse is distinct from the namespace-level one: inside ApiService the
+        /// name resolves to this nested type, so SendWorkRequestAsync and the Register methods use
+        /// it.
         /// </summary>
         public class WorkResponse
         {
