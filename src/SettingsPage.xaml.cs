@@ -119,12 +119,12 @@ public partial class SettingsPage : ContentPage
             // Server values overwrite the "ime" and "prezime" keys that LoadInitialData fills the
             // fields from, so the next load shows the server's spelling rather than what was
             // typed.
-            var p1 = await _workerService.GetWorkerAsync(txtOIB.Text);
-            _prefs.SetString("ime", p1.Name);
-            _prefs.SetString("prezime", p1.Surename);
-            _prefs.SetString("adresa", p1.Address);
-            _prefs.SetString("company_id", p1.Company_id);
-            _prefs.SetString("companyname", p1.CompanyName);
+            var worker = await _workerService.GetWorkerAsync(txtOIB.Text);
+            _prefs.SetString("ime", worker.Name);
+            _prefs.SetString("prezime", worker.Surename);
+            _prefs.SetString("adresa", worker.Address);
+            _prefs.SetString("company_id", worker.Company_id);
+            _prefs.SetString("companyname", worker.CompanyName);
 
         }
         catch (Exception ex)
