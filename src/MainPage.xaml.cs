@@ -68,7 +68,6 @@ public partial class MainPage : ContentPage
             string prezime = _prefs.GetString("prezime", "");
             string companyname = _prefs.GetString("companyname", "");
             string compid = _prefs.GetString("company_id", "");
-            string adresa = _prefs.GetString("adresa", "");
 
             // Fetch worker data if missing
             if (string.IsNullOrEmpty(oib) || string.IsNullOrEmpty(ime) || string.IsNullOrEmpty(compid))
@@ -93,7 +92,6 @@ public partial class MainPage : ContentPage
             prezime = _prefs.GetString("prezime", "");
             companyname = _prefs.GetString("companyname", "");
             compid = _prefs.GetString("company_id", "");
-            adresa = _prefs.GetString("adresa", "");
 
             // The buttons are enabled when either the name or the company id is present, not both,
             // so a worker with no company id can still reach login.

@@ -97,7 +97,6 @@ namespace Tempores
                 this.Hours = new ObservableCollection<Hours>(_allHours);
 
                 double totalSeconds = _allHours.Sum(h => h.seconds);
-                double totalHours = totalSeconds / 3600d;
                 this.TotalHours = FormatSecondsToHHmm(totalSeconds);
             }
             catch (Exception)
@@ -139,7 +138,6 @@ namespace Tempores
 
             this.Hours = new ObservableCollection<Hours>(filtered);
             double totalSeconds = filtered.Sum(h => h.seconds);
-            double hours = totalSeconds / 3600d;
             this.TotalHours = FormatSecondsToHHmm(totalSeconds);
             IsLoading = false;
         }
@@ -153,7 +151,6 @@ namespace Tempores
 
             this.Hours = new ObservableCollection<Hours>(filtered);
             double totalSeconds = filtered.Sum(h => h.seconds);
-            double totalHours = totalSeconds / 3600d;
             this.TotalHours = FormatSecondsToHHmm(totalSeconds);
             IsLoading = false;
         }
@@ -162,7 +159,6 @@ namespace Tempores
         {
             this.Hours = new ObservableCollection<Hours>(_allHours);
             double totalSeconds = _allHours.Sum(h => h.seconds);
-            double hours = totalSeconds / 3600d;
             this.TotalHours = FormatSecondsToHHmm(totalSeconds);
             IsLoading = false;
         }
