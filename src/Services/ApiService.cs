@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;
 using Tempores.Resources.Strings;
@@ -371,22 +370,13 @@ namespace Tempores.Services
             request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             request.Headers.Add("Cache-Control", "no-cache");
 
-            foreach (var header in request.Headers)
-            {
-            }
-
             try
             {
-                // Send request and measure time
-                var stopwatch = Stopwatch.StartNew();
+                // Send request
                 using var response = await _httpClient.SendAsync(request);
-                stopwatch.Stop();
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    foreach (var header in response.Headers)
-                    {
-                    }
                     return null;
                 }
                     
@@ -404,26 +394,9 @@ namespace Tempores.Services
                     {
                         return null;
                     }
-                    var msg = string.IsNullOrEmpty(result.msg) ? Lang.Project : result.msg;
-                    
+
                     // A non-1 status is still returned to the caller with its msg, not converted
                     // to null.
-                    if (result.status == 1)
-                    {                        
-                        if (result.projects != null)
-                        {
-                            foreach (var project in result.projects
-                                    .OrderByDescending(p => p.active)
-                                    .ThenByDescending(p => p.id))
-                            {
-                            }
-                        }
-                    }
-                    else
-                    {
-                        msg = string.IsNullOrEmpty(result.msg) ? Lang.ErrorLoadingFacility : result.msg;
-                    }
-
                     return result;
                 }
                 catch (JsonException ex)

@@ -183,15 +183,6 @@ namespace Tempores.Resources.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Greška pri učitavanju projekata.
-        /// </summary>
-        internal static string ErrorLoadingFacility {
-            get {
-                return ResourceManager.GetString("ErrorLoadingFacility", resourceCulture);
-            }
-        }
-        
-        /// <summary>
         ///   Looks up a localized string similar to Fajl nije u potpunosti spremljen.
         /// </summary>
         internal static string FajlNijeSpremljen {
@@ -719,15 +710,6 @@ namespace Tempores.Resources.Strings {
         internal static string ProblemSInternetom {
             get {
                 return ResourceManager.GetString("ProblemSInternetom", resourceCulture);
-            }
-        }
-        
-        /// <summary>
-        ///   Looks up a localized string similar to Projekt.
-        /// </summary>
-        internal static string Project {
-            get {
-                return ResourceManager.GetString("Project", resourceCulture);
             }
         }
         
