@@ -62,7 +62,7 @@ public class MyWidgetProvider : AppWidgetProvider
         context,
         typeof(MyWidgetProvider));
 
-    intent.SetAction("com.myapp.UPDATE_WIDGET");
+    intent.SetAction(ACTION_UPDATE_WIDGET);
 
     // OnReceive does not read this extra; a tap refreshes every instance.
     intent.PutExtra(
@@ -97,7 +97,7 @@ public class MyWidgetProvider : AppWidgetProvider
         catch (Exception ex)
         {
             // fallback text
-            return $"{ex.Message}";
+            return ex.Message;
         }
     }
 
