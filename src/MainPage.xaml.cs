@@ -228,7 +228,7 @@ public partial class MainPage : ContentPage
                 {
                     //  Start with 0% (already set above)
 
-                    // STAGE 1: UPLOAD (0-70%)
+                    // Upload (0-70%)
                     progressReporter.Report(new UploadProgress { Percentage = 5, Message = Lang.SlanjeSlike });
 
                     // The upload and the recognition both use the same oib, read from preferences.
@@ -237,14 +237,14 @@ public partial class MainPage : ContentPage
 
 
 
-                    // STAGE 2: RECOGNITION (70-85%)
+                    // Recognition (70-85%)
                     progressReporter.Report(new UploadProgress { Percentage = 70, Message = Lang.Autentifikacijautoku });
 
                     string rekognitionResponse = await _faceService.RecognizeFaceAsync(oib, progressReporter, _cts.Token);
 
 
 
-                    // STAGE 3: ANALYZE RESULTS (85-100%)
+                    // Analyze results (85-100%)
                     progressReporter.Report(new UploadProgress { Percentage = 85, Message = Lang.ProvjeravamOdgovor });
 
                     // Parse rekognition response directly

@@ -10,7 +10,7 @@ namespace Tempores.Android;
 
 [BroadcastReceiver(
     Label = "TemporesWidget",
-    Exported = true)]  // 👈 THIS IS REQUIRED in Android 12+
+    Exported = true)]  // Required on Android 12+
 [IntentFilter(new[] {
     AppWidgetManager.ActionAppwidgetUpdate,          // Standard update
     "com.myapp.UPDATE_WIDGET"       // Custom update
@@ -118,14 +118,14 @@ public class MyWidgetProvider : AppWidgetProvider
 
             int[] allWidgetIds = appWidgetManager.GetAppWidgetIds(thisAppWidget);
 
-            // 1️⃣ Update widget immediately (UI only, no waiting)
+            // Update widget immediately (UI only, no waiting)
             foreach (var widgetId in allWidgetIds)
             {
                 // The placeholder gives visible feedback at once, before the network call.
                 UpdateAppWidget(context, appWidgetManager, widgetId, "⏳ ...");
             }
 
-            // 2️⃣ Fetch data asynchronously in background; GoAsync keeps the broadcast, and so
+            // Fetch data asynchronously in background; GoAsync keeps the broadcast, and so
             // the process, alive until Finish.
             var pendingResult = GoAsync();
             System.Threading.Tasks.Task.Run(async () =>
