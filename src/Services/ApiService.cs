@@ -1,6 +1,5 @@
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;
-using Tempores.Resources.Strings;
 
 namespace Tempores.Services
 {
