@@ -486,22 +486,6 @@ public partial class WorkerPage : ContentPage
         SessionManager.Pause();
     }
 
-    public class WorkResponse
-    {
-        public int status { get; set; }
-        public string msg { get; set; }
-        public string starttime { get; set; }
-        public string endtime { get; set; }
-        public string pause { get; set; }
-        public string address { get; set; }
-    }
-
-    public class WidgetResponse
-    {
-        public int status { get; set; }
-        public string total_hours { get; set; }
-    }
-
     /// <summary>
     /// Writes into the shared `loc` field and returns it, so every call reuses and overwrites the
     /// same object. If the device gives no fix, the values from the previous call are returned. The
